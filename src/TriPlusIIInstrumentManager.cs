@@ -2004,8 +2004,9 @@ namespace Brimerel.TriPlusII.Instrument
                         MonitorCommandStatus();
 
                         // After MonitorCommandStatus, only sample entries remain here, so only
-                        // samples are tracked in SampleInfos.
-                        for (int i = m_TriPlusIIVirInstData.SampleInfo.SampleDef.SampleValueList.Count - 1; i >= 0; i--)
+                        // samples are tracked in SampleInfos. They are tracked in queue order, so
+                        // RunFinish meets a failed sample before the ones still queued after it.
+                        for (int i = 0; i < m_TriPlusIIVirInstData.SampleInfo.SampleDef.SampleValueList.Count; i++)
                         {
                             m_PalPlusDriverData.SampleInfos.Add(m_TriPlusIIVirInstData.SampleInfo.SampleDef.SampleValueList[i].SampleID, null);
                             m_PalPlusDriverData.SampleDefs.Add(m_TriPlusIIVirInstData.SampleInfo.SampleDef.SampleValueList[i].SampleID, m_TriPlusIIVirInstData.SampleInfo.SampleDef.SampleValueList[i]);
