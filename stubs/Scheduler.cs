@@ -50,34 +50,6 @@ namespace Ctc.Palplus.Integration.Driver
             }
         }
 
-        /// <summary>
-        /// The configuration last handed to SetConfiguration (null before).
-        /// </summary>
-        internal SchedulerConfiguration Configuration
-        {
-            get
-            {
-                lock (m_sync)
-                {
-                    return m_configuration;
-                }
-            }
-        }
-
-        /// <summary>
-        /// The access mode last set while this link held the lock.
-        /// </summary>
-        internal PalPlusAccessMode AccessMode
-        {
-            get
-            {
-                lock (m_sync)
-                {
-                    return m_accessMode;
-                }
-            }
-        }
-
         #region Configuration and methods
 
         public void SetConfiguration(SchedulerConfiguration configuration)

@@ -104,6 +104,7 @@ namespace Brimerel.TriPlusII.Tests
             manager.GetVialStrings(3, 5, ref vials, null);
             Assert.Equal(new[] { "Tray1:3", "Tray1:4", "Tray1:5" }, vials);
             manager.CacheVialStrings();
+            Assert.Equal(manager.GetVialRange(), manager.m_strVials);
             manager.GetVialStrings(11, 12, ref vials, manager.m_strVials);
             Assert.Equal(new[] { "Tray2:1", "Tray2:2" }, vials);
             foreach (int[] range in new[] { new[] { 0, 2 }, new[] { 15, 17 }, new[] { 5, 3 } })
