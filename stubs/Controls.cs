@@ -78,7 +78,7 @@ namespace Ctc.Palplus.Integration.Driver.Controls
         /// </summary>
         public ExchangeDataPackage GetClientConfiguration()
         {
-            CheckConnected();
+            m_driver.CheckConnected();
             SimulatedInstrument instrument = SimulatedInstrument.Instance;
             XElement root = new XElement("ClientConfiguration",
                 new XAttribute("Address", instrument.Address),
@@ -107,7 +107,7 @@ namespace Ctc.Palplus.Integration.Driver.Controls
         /// </summary>
         public UserControlDataPacket GetMethodEditorConfigurationPacket(string cycleName)
         {
-            CheckConnected();
+            m_driver.CheckConnected();
             MethodDefinition method = m_scheduler.FindMethod(cycleName);
             if (method == null)
             {
@@ -122,16 +122,8 @@ namespace Ctc.Palplus.Integration.Driver.Controls
         /// </summary>
         public ControlDataCollector GetSchedulerStatusCollector(bool includeCurrentStatus)
         {
-            CheckConnected();
+            m_driver.CheckConnected();
             return new ControlDataCollector(m_scheduler, includeCurrentStatus);
-        }
-
-        private void CheckConnected()
-        {
-            if (m_driver.IsConnected == false)
-            {
-                throw new InvalidOperationException("The driver is not connected to the instrument.");
-            }
         }
     }
 

@@ -133,6 +133,17 @@ namespace Ctc.Palplus.Integration.Driver
             }
         }
 
+        /// <summary>
+        /// Throws while this link is not connected to the instrument.
+        /// </summary>
+        internal void CheckConnected()
+        {
+            if (m_connected == false)
+            {
+                throw new InvalidOperationException("The driver is not connected to the instrument.");
+            }
+        }
+
         internal SchedulerService Scheduler
         {
             get

@@ -256,10 +256,7 @@ namespace Ctc.Palplus.Integration.Driver
         /// </summary>
         public RunInfo StartRun(bool startPaused, object runTag)
         {
-            if (m_driver.IsConnected == false)
-            {
-                throw new InvalidOperationException("The driver is not connected to the instrument.");
-            }
+            m_driver.CheckConnected();
 
             // The jobs go to the instrument under m_sync, so an AbortRun on another thread sees
             // them either pending or queued (m_sync is always taken before the instrument's lock).

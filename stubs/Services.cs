@@ -92,7 +92,7 @@ namespace Ctc.Palplus.Integration.Driver
         {
             get
             {
-                CheckConnected();
+                m_driver.CheckConnected();
                 return m_userControls;
             }
         }
@@ -150,16 +150,8 @@ namespace Ctc.Palplus.Integration.Driver
         {
             get
             {
-                CheckConnected();
+                m_driver.CheckConnected();
                 return SimulatedInstrument.Instance;
-            }
-        }
-
-        private void CheckConnected()
-        {
-            if (m_driver.IsConnected == false)
-            {
-                throw new InvalidOperationException("The driver is not connected to the instrument.");
             }
         }
     }
