@@ -144,14 +144,6 @@ namespace Ctc.Palplus.Integration.Driver
             }
         }
 
-        internal SchedulerService Scheduler
-        {
-            get
-            {
-                return m_services.Scheduler;
-            }
-        }
-
         /// <summary>
         /// Makes the services. The end point is not used: the instrument is simulated in-process.
         /// </summary>

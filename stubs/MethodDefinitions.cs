@@ -1,4 +1,4 @@
-// Stand-in for the PAL Plus driver: method scripts in the stand-in's XML format (see STANDIN.md,
+// Stand-in for the PAL Plus driver: method scripts in the stand-in's XML format (see README.md,
 // "Method scripts") and their parameter definitions and validation messages.
 using System;
 using System.Collections.Generic;

@@ -178,11 +178,6 @@ namespace Ctc.Palplus.Integration.Driver.Entities
         /// The vial's barcode, or null when it has none.
         /// </summary>
         public string Barcode { get; }
-
-        public override string ToString()
-        {
-            return Location;
-        }
     }
 
     #endregion

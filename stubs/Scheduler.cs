@@ -30,8 +30,6 @@ namespace Ctc.Palplus.Integration.Driver
         private readonly Dictionary<string, ParameterCollection> m_methodValues = new Dictionary<string, ParameterCollection>(StringComparer.Ordinal);
         private readonly Dictionary<string, MethodDefinition> m_builtIn = new Dictionary<string, MethodDefinition>(StringComparer.Ordinal);
         private readonly List<Job> m_pending = new List<Job>();
-        private SchedulerConfiguration m_configuration;
-        private PalPlusAccessMode m_accessMode = PalPlusAccessMode.Shared;
         private bool m_hasStartedJobs;
 
         public SchedulerService(PalPlusDriver driver, BrimerelScriptExtensionProvider provider)
@@ -52,12 +50,11 @@ namespace Ctc.Palplus.Integration.Driver
 
         #region Configuration and methods
 
+        /// <summary>
+        /// The simulated instrument takes no scheduler settings, so the configuration is not kept.
+        /// </summary>
         public void SetConfiguration(SchedulerConfiguration configuration)
         {
-            lock (m_sync)
-            {
-                m_configuration = configuration;
-            }
         }
 
         /// <summary>
@@ -385,10 +382,6 @@ namespace Ctc.Palplus.Integration.Driver
             if ((m_driver.IsConnected == false) || (SimulatedInstrument.Instance.HoldsLock(m_driver) == false))
             {
                 return false;
-            }
-            lock (m_sync)
-            {
-                m_accessMode = accessMode;
             }
             return true;
         }

@@ -179,7 +179,7 @@ namespace Brimerel.TriPlusII.Tests
             Assert.False(manager.OperationLock);
             Assert.True(WaitFor(() => jobs.Count == 5));
             Assert.Contains(jobs, j => j.JobResult == PalPlusSampleResult.Aborted);
-            Assert.True(WaitFor(() => manager.TriPlusIIVirInstData.StatusMessage == "Idle" && manager.GetStatus() == VirInstStatus.Ready));
+            Assert.True(WaitFor(() => manager.GetStatus() == VirInstStatus.Ready && manager.TriPlusIIVirInstData.StatusMessage == "Idle"));
         }
 
         [Fact]

@@ -29,8 +29,10 @@ namespace Brimerel.TriPlusII.DataObjects
     #region TriPlusIISampleInfo
 
     /// <summary>
-    /// The bookkeeping of the current run. Reset clears it all but SampleResultData, which every
-    /// run start clears itself and which is read after the run has been reset.
+    /// The bookkeeping of the current run. Reset clears it all but SampleResultData, which is read
+    /// after the run has been reset. Only some starts clear it: StartRunWithVials and StartSequence
+    /// when barcode reads are on, and StartOfflineRun when it has no method parameters and asks for
+    /// a result without a vial.
     /// </summary>
     public class TriPlusIISampleInfo
     {
