@@ -2126,7 +2126,7 @@ namespace Brimerel.TriPlusII.Instrument
                         if (vials != null && vials.Length > 0)
                         {
                             string vial = vials[0];
-                            if (isGetResult && string.IsNullOrEmpty(vial))
+                            if (isGetResult && (string.IsNullOrEmpty(vial) == false))
                             {
                                 m_TriPlusIIVirInstData.SampleInfo.SampleResultData.Clear();
                                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:StartOfflineRun - AddSampleResultData - Vial = " + vial);
@@ -2196,34 +2196,33 @@ namespace Brimerel.TriPlusII.Instrument
                     // An exception is reported as a finished run carrying the exception message.
                     retValue = true;
                 }
-            } // lock
 
-
-            // This part runs after m_Lock is released. UnlockOperation, ResetData and StopRun each
-            // take the lock again themselves.
-            if (retValue)
-            {
-                // A clean finish releases the access lock and clears the run data. An error aborts
-                // whatever is still queued instead.
-                if (hasError == false)
+                // This part still holds m_Lock, so no status poll or new run comes between the
+                // check and the reset. UnlockOperation, ResetData and StopRun take it again.
+                if (retValue)
                 {
-                    UnlockOperation();
-                    ResetData();
-                }
-                else
-                {
-                    // StopRun also unlocks and resets, so both branches leave the manager with no
-                    // run loaded.
-                    StopRun();
-
-                    if (m_TriPlusIIVirInstData.SampleInfo.IsRunOfflineForXcaliburSequence)
+                    // A clean finish releases the access lock and clears the run data. An error aborts
+                    // whatever is still queued instead.
+                    if (hasError == false)
                     {
-                        m_TriPlusIIVirInstData.SampleInfo.IsHasErrorInSequenceRun = true;
+                        UnlockOperation();
+                        ResetData();
                     }
-                }
+                    else
+                    {
+                        // StopRun also unlocks and resets, so both branches leave the manager with no
+                        // run loaded.
+                        StopRun();
 
-                m_TriPlusIIVirInstData.eStatus = VirInstStatus.Ready;
-            }
+                        if (m_TriPlusIIVirInstData.SampleInfo.IsRunOfflineForXcaliburSequence)
+                        {
+                            m_TriPlusIIVirInstData.SampleInfo.IsHasErrorInSequenceRun = true;
+                        }
+                    }
+
+                    m_TriPlusIIVirInstData.eStatus = VirInstStatus.Ready;
+                }
+            } // lock
 
             /*Converting list to array, Replaced as Xcalibur was getting crashed due to it.*/
             retrieveResults = retrieveResultList.ToArray();
@@ -4098,14 +4097,17 @@ namespace Brimerel.TriPlusII.Instrument
                 value.Result = jobInfo.RetrieveResult();
                 value.ExecutionLog = jobInfo.GetExecutionLog();
                 value.ResultState = jobInfo.JobResult;
-                if (m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic.Keys.Contains(jobInfo.JobId))
+                lock (m_Lock)
                 {
-                    m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic[jobInfo.JobId] = value;
-                }
-                else
-                {
-                    m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic.Add(jobInfo.JobId, value);
-                }
+                    if (m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic.Keys.Contains(jobInfo.JobId))
+                    {
+                        m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic[jobInfo.JobId] = value;
+                    }
+                    else
+                    {
+                        m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic.Add(jobInfo.JobId, value);
+                    }
+                } // lock
             }
             catch (Exception ex)
             {

@@ -32,7 +32,7 @@ namespace Brimerel.TriPlusII.DataObjects
     /// The bookkeeping of the current run. Reset clears it all but SampleResultData, which is read
     /// after the run has been reset. Only some starts clear it: StartRunWithVials and StartSequence
     /// when barcode reads are on, and StartOfflineRun when it has no method parameters and asks for
-    /// a result without a vial.
+    /// a result for a vial.
     /// </summary>
     public class TriPlusIISampleInfo
     {
@@ -57,7 +57,7 @@ namespace Brimerel.TriPlusII.DataObjects
         public string BarcodeMethodScript;
 
         /// <summary>
-        /// The driver's thread writes this without the manager's lock.
+        /// The driver's thread writes this under the manager's lock.
         /// </summary>
         public IDictionary<string, SampleInfoValue> SampleInfoValueDic;
         public List<string> DoneSampleIDs;
