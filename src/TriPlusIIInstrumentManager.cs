@@ -253,9 +253,9 @@ namespace Brimerel.TriPlusII.Instrument
                 {
                     // display server Router Service
                     string addrText = "";
-                    foreach (System.Net.IPAddress a1 in RouterServiceAddressList)
+                    foreach (System.Net.IPAddress serverAddress in RouterServiceAddressList)
                     {
-                        addrText = a1.ToString() + ":" + RouterPort.ToString();
+                        addrText = serverAddress.ToString() + ":" + RouterPort.ToString();
                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " Server Router Service: " + addrText);
                     }
                 }
@@ -265,14 +265,14 @@ namespace Brimerel.TriPlusII.Instrument
                 }
 
                 // find matching Router Service
-                foreach (System.Net.IPAddress a2 in ipAddressList)
+                foreach (System.Net.IPAddress clientAddress in ipAddressList)
                 {
-                    LogUtility.LogMessage("Client IP Address: " + a2.ToString());
-                    // Find the subnet of a2 matching the subnet with the mask
+                    LogUtility.LogMessage("Client IP Address: " + clientAddress.ToString());
+                    // Find the subnet of clientAddress matching the subnet with the mask
                     for (int i = 0; i < RouterServiceAddressList.Count; i++)
                     {
                         // The mask used is the one stored at the same index as the server address.
-                        if (a2.IsInSameSubnet(RouterServiceAddressList[i], MaskAddressList[i]))
+                        if (clientAddress.IsInSameSubnet(RouterServiceAddressList[i], MaskAddressList[i]))
                         {
                             addr = RouterServiceAddressList[i].ToString() + ":" + RouterPort.ToString();
                             break;
@@ -1632,18 +1632,18 @@ namespace Brimerel.TriPlusII.Instrument
                             // Only the first validation message is reported.
                             if (message != null)
                             {
-                                string message2 = "";
+                                string topicText = "";
                                 if (m_ResourceSet != null)
                                 {
                                     // The topic is looked up as "_" + Topic, ignoring case. The
                                     // raw topic is used when no localised text exists.
-                                    message2 = m_ResourceSet.GetString("_" + message.Topic, true);
+                                    topicText = m_ResourceSet.GetString("_" + message.Topic, true);
                                 }
-                                if (string.IsNullOrEmpty(message2))
+                                if (string.IsNullOrEmpty(topicText))
                                 {
-                                    message2 = message.Topic;
+                                    topicText = message.Topic;
                                 }
-                                retValue = message.GetMessage(message2);
+                                retValue = message.GetMessage(topicText);
                             }
                         }
                     }
@@ -1953,7 +1953,7 @@ namespace Brimerel.TriPlusII.Instrument
                         /*Perform the actual queue for the sample*/
                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:StartRunWithVials - Queue samples: ");
 
-                        ParameterCollection sampleParameters2 = null;
+                        ParameterCollection sampleParameterCollection = null;
 
                         // Only MHE methods repeat each vial. All other methods force Repetition to
                         // 1.
@@ -1974,8 +1974,8 @@ namespace Brimerel.TriPlusII.Instrument
                         int j = 0;
                         for (int i = 0; i < vials.GetLength(0); i++)
                         {
-                            sampleParameters2 = GetSampleParameterCollection(m_LastDownloadMethod, m_LastMethodParameters, i, vials[i]);
-                            m_TriPlusIIVirInstData.SampleInfo.SampleDef.Add(j, vials[i], m_LastDownloadMethod, vials[i], m_LastMethodParameters, sampleParameters2, true, hasSampleIndexParameter, false);
+                            sampleParameterCollection = GetSampleParameterCollection(m_LastDownloadMethod, m_LastMethodParameters, i, vials[i]);
+                            m_TriPlusIIVirInstData.SampleInfo.SampleDef.Add(j, vials[i], m_LastDownloadMethod, vials[i], m_LastMethodParameters, sampleParameterCollection, true, hasSampleIndexParameter, false);
                             j = j + repetition;
                         }
                         if (IsBarcodeAvailable() == true)
@@ -2291,7 +2291,7 @@ namespace Brimerel.TriPlusII.Instrument
                     {
                         if (OperationLock == false)
                         {
-                            bool retValue2 = false;
+                            bool isAccessModeSet = false;
                             while (retryCounter < 3)
                             {
                                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - Begin m_driverService.Lock()");
@@ -2311,21 +2311,21 @@ namespace Brimerel.TriPlusII.Instrument
                                     {
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - SetAccessMode to exclusive");
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - Begin m_driverService.SetAccessMode()");
-                                        retValue2 = m_driverService.SetAccessMode(PalPlusAccessMode.Exclusive);
+                                        isAccessModeSet = m_driverService.SetAccessMode(PalPlusAccessMode.Exclusive);
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - End m_driverService.SetAccessMode()");
                                     }
                                     else
                                     {
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - SetAccessMode to shared");
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - Begin m_driverService.SetAccessMode()");
-                                        retValue2 = m_driverService.SetAccessMode(PalPlusAccessMode.Shared);
+                                        isAccessModeSet = m_driverService.SetAccessMode(PalPlusAccessMode.Shared);
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - End m_driverService.SetAccessMode()");
                                     }
 
                                     // If the access mode cannot be set, the lock is given back.
                                     // OperationLock then becomes false and the caller sees a
                                     // failure.
-                                    if (retValue2 == false)
+                                    if (isAccessModeSet == false)
                                     {
                                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:LockOperation - SetAccessMode unsuccessful");
                                         UnlockOperation();
@@ -2375,17 +2375,17 @@ namespace Brimerel.TriPlusII.Instrument
                         if (OperationLock)
                         {
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockOperation - Begin m_driverService.SetAccessMode()");
-                            bool retValue2 = m_driverService.SetAccessMode(PalPlusAccessMode.Shared);
+                            bool isAccessModeSet = m_driverService.SetAccessMode(PalPlusAccessMode.Shared);
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockOperation - End m_driverService.SetAccessMode()");
-                            if (retValue2 == false)
+                            if (isAccessModeSet == false)
                             {
                                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockOperation - SetAccessMode unsuccessful");
                             }
 
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockOperation - Begin m_driverService.Unlock()");
-                            bool retValue1 = m_driverService.Unlock();
+                            bool isUnlocked = m_driverService.Unlock();
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockOperation - End m_driverService.Unlock()");
-                            if (retValue1)
+                            if (isUnlocked)
                             {
                                 OperationLock = false;
                             }
@@ -2430,9 +2430,9 @@ namespace Brimerel.TriPlusII.Instrument
                             while (retryCounter < 3)
                             {
                                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:CheckLockOperation - Begin m_driverService.Lock()");
-                                bool retValue1 = m_driverService.Lock(PalPlusLockType.AccessCollection);
+                                bool isLocked = m_driverService.Lock(PalPlusLockType.AccessCollection);
                                 LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:CheckLockOperation - End m_driverService.Lock()");
-                                if (retValue1)
+                                if (isLocked)
                                 {
                                     LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:CheckLockOperation - Begin m_driverService.Unlock()");
                                     m_driverService.Unlock();
@@ -2508,9 +2508,9 @@ namespace Brimerel.TriPlusII.Instrument
                         if (MaintenanceLock)
                         {
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockMaintenance - Begin m_driverService.Unlock()");
-                            bool retValue1 = m_driverService.Unlock();
+                            bool isUnlocked = m_driverService.Unlock();
                             LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " TriPlusIIInstrumentManager:UnlockMaintenance - End m_driverService.Unlock()");
-                            if (retValue1)
+                            if (isUnlocked)
                             {
                                 MaintenanceLock = false;
                             }
@@ -3320,9 +3320,9 @@ namespace Brimerel.TriPlusII.Instrument
 
                 // configure the driver instance
                 // we need to reference as an IPEndPoint, the first instrument
-                IPEndPoint endPoint1 = new IPEndPoint(IPAddress.Any, RouterPort);
-                LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " Router EndPoint: " + endPoint1.ToString());
-                m_driver.Startup(endPoint1);
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Any, RouterPort);
+                LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " Router EndPoint: " + endPoint.ToString());
+                m_driver.Startup(endPoint);
 
                 // save services here
                 m_remoteService = m_driver.Services.GetService<IRemoteService>();
@@ -3401,36 +3401,36 @@ namespace Brimerel.TriPlusII.Instrument
 
         /// <summary>
         /// Quantities are copied with their own unit, so no conversion happens. Values already in
-        /// paraCol with the same name are replaced.
+        /// targetCollection with the same name are replaced.
         /// </summary>
-        private void MergeSampleParameterCollection(ref ParameterCollection paraCol, ParameterCollection paraCol2)
+        private void MergeSampleParameterCollection(ref ParameterCollection targetCollection, ParameterCollection sourceCollection)
         {
-            if (paraCol2 != null && paraCol != null)
+            if (sourceCollection != null && targetCollection != null)
             {
-                foreach (string name in paraCol2.ParameterNames)
+                foreach (string name in sourceCollection.ParameterNames)
                 {
-                    if (paraCol2.IsQuantity(name))
+                    if (sourceCollection.IsQuantity(name))
                     {
-                        paraCol.SetValue(name, paraCol2.GetValue(name, paraCol2.GetValue<Quantity>(name).Unit), paraCol2.GetValue<Quantity>(name).Unit);
+                        targetCollection.SetValue(name, sourceCollection.GetValue(name, sourceCollection.GetValue<Quantity>(name).Unit), sourceCollection.GetValue<Quantity>(name).Unit);
                     }
                     else
                     {
-                        paraCol.SetValue(name, paraCol2.GetValue(name));
+                        targetCollection.SetValue(name, sourceCollection.GetValue(name));
                     }
                 }
             }
         }
 
         /// <summary>
-        /// The wait is measured in milliseconds since tickCount was taken, and a wait of exactly p
-        /// counts as elapsed.
+        /// The wait is measured in milliseconds since tickCount was taken, and a wait of exactly
+        /// that many milliseconds counts as elapsed.
         /// </summary>
-        private bool IsTimeElapse(int tickCount, int p)
+        private bool IsTimeElapse(int tickCount, int milliseconds)
         {
             // The subtraction is done in int. In C#'s default unchecked context it stays correct
             // across the wrap of Environment.TickCount for any interval shorter than about 24.8
             // days.
-            if (Environment.TickCount - tickCount < p)
+            if (Environment.TickCount - tickCount < milliseconds)
             {
                 return false;
             }
@@ -3526,7 +3526,7 @@ namespace Brimerel.TriPlusII.Instrument
                     // sampleInfos while its Keys are being enumerated would throw.
                     IDictionary<string, SampleInfoValue> sampleInfosTemp = new Dictionary<string, SampleInfoValue>();
                     SampleInfoValue value = null;
-                    SampleInfoValue value2 = null;
+                    SampleInfoValue reportedValue = null;
                     foreach (string sampleId in sampleInfos.Keys)
                     {
                         value = sampleInfos[sampleId];
@@ -3537,15 +3537,15 @@ namespace Brimerel.TriPlusII.Instrument
                         {
                             if (m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic.Keys.Contains(sampleId))
                             {
-                                value2 = m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic[sampleId];
+                                reportedValue = m_TriPlusIIVirInstData.SampleInfo.SampleInfoValueDic[sampleId];
                                 value = new SampleInfoValue();
-                                value.HasCompleted = value2.HasCompleted;
-                                value.HasError = value2.HasError;
-                                value.SampleState = value2.SampleState;
-                                value.ErrorMessage = value2.ErrorMessage;
-                                value.Result = value2.Result;
-                                value.ExecutionLog = value2.ExecutionLog;
-                                value.ResultState = value2.ResultState;
+                                value.HasCompleted = reportedValue.HasCompleted;
+                                value.HasError = reportedValue.HasError;
+                                value.SampleState = reportedValue.SampleState;
+                                value.ErrorMessage = reportedValue.ErrorMessage;
+                                value.Result = reportedValue.Result;
+                                value.ExecutionLog = reportedValue.ExecutionLog;
+                                value.ResultState = reportedValue.ResultState;
                             }
                         }
 
@@ -3611,13 +3611,13 @@ namespace Brimerel.TriPlusII.Instrument
         /// here, because isOfflineCommand is passed as false. Every key must also exist in
         /// sampleDefs.
         /// </summary>
-        private bool CheckSamplesError(IDictionary<string, SampleInfoValue> iDictionary, IDictionary<string, SampleValue> sampleDefs)
+        private bool CheckSamplesError(IDictionary<string, SampleInfoValue> sampleInfos, IDictionary<string, SampleValue> sampleDefs)
         {
             bool hasError = false;
             string errMsg = "";
-            foreach (string sampleId in iDictionary.Keys)
+            foreach (string sampleId in sampleInfos.Keys)
             {
-                if (CheckSampleError(iDictionary[sampleId], ref errMsg, sampleDefs[sampleId].IsSampleType, false))
+                if (CheckSampleError(sampleInfos[sampleId], ref errMsg, sampleDefs[sampleId].IsSampleType, false))
                 {
                     hasError = true;
                     break;
@@ -3924,16 +3924,16 @@ namespace Brimerel.TriPlusII.Instrument
         /// error or is incomplete. retValue stays true only if every job completed without error
         /// and every monitored result has arrived.
         /// </summary>
-        private void ProcessSampleResult(IDictionary<string, SampleInfoValue> iDictionary, TriPlusIIVirInstData triPlusIIVirInstData,
+        private void ProcessSampleResult(IDictionary<string, SampleInfoValue> sampleInfos, TriPlusIIVirInstData triPlusIIVirInstData,
                                          ref bool retValue, ref bool hasError, ref String errMsg, ref List<SampleResultInfo> retrieveResultList,
                                          IDictionary<string, SampleValue> sampleDefs)
         {
-            foreach (string SampleID in iDictionary.Keys)
+            foreach (string sampleId in sampleInfos.Keys)
             {
-                SampleInfoValue sampleInfo = iDictionary[SampleID];
+                SampleInfoValue sampleInfo = sampleInfos[sampleId];
                 // Whether an error counts depends on the entry type, the error reaction mode and,
                 // for commands, whether this is an offline command. See CheckSampleError.
-                if (CheckSampleError(sampleInfo, ref errMsg, sampleDefs[SampleID].IsSampleType, triPlusIIVirInstData.SampleInfo.IsOfflineCommand))
+                if (CheckSampleError(sampleInfo, ref errMsg, sampleDefs[sampleId].IsSampleType, triPlusIIVirInstData.SampleInfo.IsOfflineCommand))
                 {
                     retValue = true;
                     hasError = true;
@@ -3944,15 +3944,15 @@ namespace Brimerel.TriPlusII.Instrument
                 {
                     // A job that has not completed keeps the run open, even if later jobs are
                     // already done.
-                    if (iDictionary[SampleID].HasCompleted == false)
+                    if (sampleInfos[sampleId].HasCompleted == false)
                     {
                         retValue = false;
                         return;
                     }
-                    else if (triPlusIIVirInstData.SampleInfo.SampleResultData.IsExist(SampleID))
+                    else if (triPlusIIVirInstData.SampleInfo.SampleResultData.IsExist(sampleId))
                     {
                         // we got all info needed
-                        SampleResultInfo sampleResult = triPlusIIVirInstData.SampleInfo.SampleResultData.Get(SampleID);
+                        SampleResultInfo sampleResult = triPlusIIVirInstData.SampleInfo.SampleResultData.Get(sampleId);
                         // A job that completed but whose result slot is still empty keeps the run
                         // open, so the result is not returned before GetSampleStatus has stored
                         // it.
@@ -3992,8 +3992,8 @@ namespace Brimerel.TriPlusII.Instrument
                 int vialsCount = strVials.Count();
                 ISamplePosition vialSamplePosition = m_ConfigurationService.GetVial(vial); // start vial
                 var enumerator = strVials.GetEnumerator();
-                ISamplePosition vialRs = null;
-                while (vialRs == null)
+                ISamplePosition foundPosition = null;
+                while (foundPosition == null)
                 {
                     enumerator.MoveNext();
                     if (enumerator.Current == null)
@@ -4003,11 +4003,11 @@ namespace Brimerel.TriPlusII.Instrument
 
                     if (object.Equals(enumerator.Current, vialSamplePosition))
                     {
-                        vialRs = enumerator.Current;
+                        foundPosition = enumerator.Current;
                     }
                 }
 
-                if (vialRs != null)
+                if (foundPosition != null)
                 {
                     for (int i = 0; i < sampleDelta; i++)
                     {
