@@ -253,7 +253,7 @@ namespace Brimerel.TriPlusII.Instrument
                 {
                     // display server Router Service
                     string addrText = "";
-                    foreach (System.Net.IPAddress serverAddress in RouterServiceAddressList)
+                    foreach (IPAddress serverAddress in RouterServiceAddressList)
                     {
                         addrText = serverAddress.ToString() + ":" + RouterPort.ToString();
                         LogUtility.LogMessage("InstID:" + AppEnvironment.InstID.ToString() + " Server Router Service: " + addrText);
@@ -265,7 +265,7 @@ namespace Brimerel.TriPlusII.Instrument
                 }
 
                 // find matching Router Service
-                foreach (System.Net.IPAddress clientAddress in ipAddressList)
+                foreach (IPAddress clientAddress in ipAddressList)
                 {
                     LogUtility.LogMessage("Client IP Address: " + clientAddress.ToString());
                     // Find the subnet of clientAddress matching the subnet with the mask
@@ -397,8 +397,7 @@ namespace Brimerel.TriPlusII.Instrument
                     {
                         foreach (var module in modules)
                         {
-                            SyringeModule syringe = null;
-                            syringe = new SyringeModule();
+                            SyringeModule syringe = new SyringeModule();
                             syringe.ID = module.Name;
                             syringe.Address = module.Address.AbsoluteUri;
                             pCollection = module.GetParameters();
@@ -2900,18 +2899,17 @@ namespace Brimerel.TriPlusII.Instrument
                 try
                 {
                     int vialsCount = 0;
-                    IEnumerable<ISamplePosition> strVialss = strVials;
-                    if (strVialss == null)
+                    if (strVials == null)
                     {
-                        strVialss = m_ConfigurationService.GetVialRange();
+                        strVials = m_ConfigurationService.GetVialRange();
                     }
-                    vialsCount = strVialss.Count();
+                    vialsCount = strVials.Count();
 
                     if ((beginVial > 0) && (endVial <= vialsCount) && (beginVial <= endVial))
                     {
                         /*Start runGroup range based on actual location*/
 
-                        var enumerator = strVialss.GetEnumerator();
+                        var enumerator = strVials.GetEnumerator();
                         int i = 0;
                         string vialStr = null;
                         // The enumerator is advanced to position beginVial, so vialStr ends as
@@ -3200,17 +3198,15 @@ namespace Brimerel.TriPlusII.Instrument
 
             try
             {
-                string fName = fileName;
-
                 IMethodDefinition mdef;
 
-                if (string.IsNullOrEmpty(fName))
+                if (string.IsNullOrEmpty(fileName))
                 {
                     mdef = DriverService.GetMethodDefinition(methodName);
                 }
                 else
                 {
-                    mdef = DriverService.GetMethodDefinition(methodName, fName);
+                    mdef = DriverService.GetMethodDefinition(methodName, fileName);
                 }
 
                 if (mdef != null)
@@ -3274,7 +3270,7 @@ namespace Brimerel.TriPlusII.Instrument
                             param.MinValue = curDef.MinValue;
                         }
 
-                        if ((curDef.ParameterOptions != null) && (curDef.ParameterOptions.Count() > 0) && (curDef.ParameterOptions != null))
+                        if ((curDef.ParameterOptions != null) && (curDef.ParameterOptions.Count() > 0))
                         {
                             foreach (IParameterOption option in curDef.ParameterOptions)
                             {
@@ -3989,7 +3985,6 @@ namespace Brimerel.TriPlusII.Instrument
             try
             {
                 IEnumerable<ISamplePosition> strVials = m_ConfigurationService.GetVialRange();
-                int vialsCount = strVials.Count();
                 ISamplePosition vialSamplePosition = m_ConfigurationService.GetVial(vial); // start vial
                 var enumerator = strVials.GetEnumerator();
                 ISamplePosition foundPosition = null;
