@@ -85,11 +85,11 @@ namespace Ctc.Palplus.Integration.Driver
         {
             if (string.IsNullOrEmpty(unit))
             {
-                SetValue(name, (object)value);
+                SetValue(name, value);
             }
             else
             {
-                SetValue(name, (object)new Quantity(value, unit));
+                SetValue(name, new Quantity(value, unit));
             }
         }
 
